@@ -7,7 +7,7 @@ namespace TaskMgr.Tests
 {
     public class TaskExecutorTests
     {
-        private static readonly TimeSpan Bound = TimeSpan.FromSeconds(20);
+        private static readonly TimeSpan Bound = TestTask.Bound;
 
         [Fact]
         public async Task ExecuteAsyncReturnsResultAndRefusesNull()

@@ -9,10 +9,7 @@ namespace TaskMgr.Tests
 {
     public class TaskTests
     {
-        /// <summary>
-        /// A generous bound for anything awaited, so a broken job fails instead of hanging.
-        /// </summary>
-        private static readonly TimeSpan Bound = TimeSpan.FromSeconds(20);
+        private static readonly TimeSpan Bound = TestTask.Bound;
 
         private static Task<int> Gated(TaskCompletionSource<int> gate, CancellationToken token) => gate.Task.WaitAsync(token);
 
@@ -42,7 +39,7 @@ namespace TaskMgr.Tests
         [Fact]
         public async Task SetResultCompletesRunningTaskOnce()
         {
-            var task = new TestTask((t, token) => Gated(NewGate(), token));
+            var task = TestTask.Blocking();
             var run = task.ExecuteAsync();
             await task.Started.Task.WaitAsync(Bound);
 
@@ -73,7 +70,7 @@ namespace TaskMgr.Tests
         [Fact]
         public async Task SetExceptionFailsRunningTaskAndRefusesNull()
         {
-            var task = new TestTask((t, token) => Gated(NewGate(), token));
+            var task = TestTask.Blocking();
             var run = task.ExecuteAsync();
             await task.Started.Task.WaitAsync(Bound);
             var error = new ApplicationException("outside");

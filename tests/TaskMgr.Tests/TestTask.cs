@@ -20,6 +20,11 @@ namespace TaskMgr.Tests
             _timeoutFallback = timeoutFallback;
         }
 
+        /// <summary>
+        /// A generous bound for anything the tests await, so a broken job fails instead of hanging.
+        /// </summary>
+        public static readonly TimeSpan Bound = TimeSpan.FromSeconds(20);
+
         public TaskCompletionSource Started { get; } = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
 
         /// <summary>
