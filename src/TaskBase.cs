@@ -143,11 +143,17 @@ namespace TaskMgr
         /// <param name="cancellationToken">取消令牌</param>
         public async Task ExecuteAsync(CancellationToken cancellationToken = default)
         {
-            // Only a running task is rejected; any other status starts a new run that resets
-            // timing and the completion source.
-            if (_status == TaskExecutionStatus.Running)
+            // A running or paused task is rejected; any other status starts a new run that resets
+            // timing, the completion source and a pause left by a run that ended while paused.
+            if (_status == TaskExecutionStatus.Running || _status == TaskExecutionStatus.Paused)
             {
                 throw new InvalidOperationException("任务已在运行中");
+            }
+
+            if (_isPaused)
+            {
+                _isPaused = false;
+                _pauseSemaphore.Release();
             }
 
             // Status becomes Running before the new completion source exists; SetResult or
@@ -213,8 +219,8 @@ namespace TaskMgr
                     }
                     
                     // The inner work finished first. Completion goes through SetResult so the
-                    // stopwatch, EndTime and Completed status are set in one place; SetResult does
-                    // nothing once the status is no longer Running.
+                    // stopwatch, EndTime and Completed status are set in one place; a task paused
+                    // meanwhile is resumed first, since SetResult does nothing unless it is Running.
                     try
                     {
                         // 普通情况下，任务执行完毕
@@ -225,6 +231,7 @@ namespace TaskMgr
                         // 使用SetResult方式添加，确保事件能正确触发
                         if (!_completionSource.Task.IsCompleted) 
                         {
+                            Resume();
                             // 将结果设置到CompletionSource
                             SetResult(taskResult);
                         }

@@ -42,13 +42,17 @@ namespace TaskMgr
 
             // 创建关联的取消令牌
             var taskCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            var added = false;
             
             try
             {
                 // Entries exist only while the run is awaited; the finally block removes them even
-                // when ExecuteAsync throws.
-                _runningTasks.TryAdd(task.Id, task);
-                _taskCancellationSources.TryAdd(task.Id, taskCts);
+                // when ExecuteAsync throws, but only if this run added them.
+                added = _runningTasks.TryAdd(task.Id, task);
+                if (added)
+                {
+                    _taskCancellationSources.TryAdd(task.Id, taskCts);
+                }
                 
                 // The linked source fires on either the caller's token or CancelTask.
                 await task.ExecuteAsync(taskCts.Token);
@@ -56,15 +60,16 @@ namespace TaskMgr
             }
             finally
             {
-                _runningTasks.TryRemove(task.Id, out _);
+                if (added)
+                {
+                    _runningTasks.TryRemove(task.Id, out _);
+                    _taskCancellationSources.TryRemove(task.Id, out _);
+                }
                 
                 // 清理取消令牌并释放资源
-                if (_taskCancellationSources.TryRemove(task.Id, out var cts))
-                {
-                    // The source is removed from the map before disposal, so CancelTask no longer
-                    // finds it.
-                    cts.Dispose();
-                }
+                // The source is removed from the map before disposal, so CancelTask no longer
+                // finds it.
+                taskCts.Dispose();
             }
         }
         

@@ -50,5 +50,24 @@ namespace TaskMgr.Tests
             Assert.Equal(TaskExecutionStatus.Canceled, third.Status);
             Assert.Empty(executor.GetRunningTasks());
         }
+
+        [Fact]
+        public async Task SecondRunWithSameIdLeavesFirstListedAndCancelable()
+        {
+            var executor = new TaskExecutor();
+            var first = TestTask.Blocking(id: "same");
+            var second = TestTask.Blocking(id: "same");
+            var firstRun = executor.ExecuteAsync<TestTask, int>(first);
+            var secondRun = executor.ExecuteAsync<TestTask, int>(second);
+            await Task.WhenAll(first.Started.Task, second.Started.Task).WaitAsync(Bound);
+
+            Assert.True(second.Cancel());
+            await secondRun.WaitAsync(Bound);
+
+            Assert.Equal(new object[] { first }, executor.GetRunningTasks());
+            Assert.True(executor.CancelTask("same"));
+            await firstRun.WaitAsync(Bound);
+            Assert.Equal(TaskExecutionStatus.Canceled, first.Status);
+        }
     }
 }

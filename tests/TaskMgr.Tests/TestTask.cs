@@ -13,8 +13,8 @@ namespace TaskMgr.Tests
         private readonly Func<TestTask, CancellationToken, Task<int>> _work;
         private readonly int? _timeoutFallback;
 
-        public TestTask(Func<TestTask, CancellationToken, Task<int>> work, TimeSpan? timeout = null, int? timeoutFallback = null)
-            : base(Guid.NewGuid().ToString(), "test", timeout)
+        public TestTask(Func<TestTask, CancellationToken, Task<int>> work, TimeSpan? timeout = null, int? timeoutFallback = null, string id = null)
+            : base(id ?? Guid.NewGuid().ToString(), "test", timeout)
         {
             _work = work;
             _timeoutFallback = timeoutFallback;
@@ -30,12 +30,12 @@ namespace TaskMgr.Tests
         /// <summary>
         /// Work that only ends through its token.
         /// </summary>
-        public static TestTask Blocking(TimeSpan? timeout = null, int? timeoutFallback = null) =>
+        public static TestTask Blocking(TimeSpan? timeout = null, int? timeoutFallback = null, string id = null) =>
             new TestTask(async (task, token) =>
             {
                 await Task.Delay(Timeout.Infinite, token);
                 return 0;
-            }, timeout, timeoutFallback);
+            }, timeout, timeoutFallback, id);
 
         public void Report(int progress) => ReportProgress(progress);
 
