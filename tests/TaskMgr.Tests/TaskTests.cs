@@ -162,42 +162,6 @@ namespace TaskMgr.Tests
         }
 
         [Fact]
-        public async Task PausedTaskRefusesSecondRunAndEndedRunLeavesNoPause()
-        {
-            var gate = NewGate();
-            var runs = 0;
-            var task = new TestTask(async (t, token) =>
-            {
-                var run = Interlocked.Increment(ref runs);
-                if (run == 2)
-                {
-                    await Task.Delay(Timeout.Infinite, token);
-                }
-                await t.CheckPause(token);
-                return run == 1 ? await Gated(gate, token) : run;
-            });
-
-            // The work finishes while paused, without reaching CheckPauseAsync again.
-            var first = task.ExecuteAsync();
-            await task.Started.Task.WaitAsync(Bound);
-            Assert.True(task.Pause());
-            await Assert.ThrowsAsync<InvalidOperationException>(() => task.ExecuteAsync());
-            gate.SetResult(1);
-            await first.WaitAsync(Bound);
-            Assert.Equal(TaskExecutionStatus.Completed, task.Status);
-            Assert.Equal(1, task.Result);
-
-            // Cancelled while paused: the next run is not held at CheckPauseAsync.
-            var second = task.ExecuteAsync();
-            Assert.True(task.Pause());
-            Assert.True(task.Cancel());
-            await second.WaitAsync(Bound);
-            await task.ExecuteAsync().WaitAsync(Bound);
-            Assert.Equal(TaskExecutionStatus.Completed, task.Status);
-            Assert.Equal(3, task.Result);
-        }
-
-        [Fact]
         public async Task ProgressIsClampedAndEventsRaisedOncePerChange()
         {
             var progress = new ConcurrentQueue<int>();
@@ -236,26 +200,40 @@ namespace TaskMgr.Tests
         }
 
         [Fact]
-        public async Task RunningTaskRefusesSecondRunAndEndedTaskRunsAgain()
+        public async Task RunningOrPausedTaskRefusesSecondRunAndEndedTaskRunsAgain()
         {
             var gate = NewGate();
             var runs = 0;
             var task = new TestTask(async (t, token) =>
             {
                 var run = Interlocked.Increment(ref runs);
+                if (run == 2)
+                {
+                    await Task.Delay(Timeout.Infinite, token);
+                }
+                await t.CheckPause(token);
                 return run == 1 ? await Gated(gate, token) : run;
             });
             var first = task.ExecuteAsync();
             await task.Started.Task.WaitAsync(Bound);
 
             await Assert.ThrowsAsync<InvalidOperationException>(() => task.ExecuteAsync());
+            // The work finishes while paused, without reaching CheckPauseAsync again.
+            Assert.True(task.Pause());
+            await Assert.ThrowsAsync<InvalidOperationException>(() => task.ExecuteAsync());
             gate.SetResult(1);
             await first.WaitAsync(Bound);
+            Assert.Equal(TaskExecutionStatus.Completed, task.Status);
             Assert.Equal(1, task.Result);
 
+            // Cancelled while paused: the next run is not held at CheckPauseAsync.
+            var second = task.ExecuteAsync();
+            Assert.True(task.Pause());
+            Assert.True(task.Cancel());
+            await second.WaitAsync(Bound);
             await task.ExecuteAsync().WaitAsync(Bound);
             Assert.Equal(TaskExecutionStatus.Completed, task.Status);
-            Assert.Equal(2, task.Result);
+            Assert.Equal(3, task.Result);
         }
     }
 }
