@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -77,7 +78,7 @@ namespace TaskMgr
         /// 获取所有正在运行的任务
         /// </summary>
         /// <returns>任务列表</returns>
-        public System.Collections.Generic.IEnumerable<object> GetRunningTasks()
+        public IEnumerable<object> GetRunningTasks()
         {
             // A snapshot copy, so callers can enumerate while tasks start and finish.
             return _runningTasks.Values.ToList();
